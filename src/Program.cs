@@ -86,7 +86,7 @@ namespace backup_server
             System.IO.DirectoryInfo inputHelb = Program.getInputHelb();
             
             Console.WriteLine("Check Jatorri eta helburu");
-            checkConfigurazioa(inputJat,inputHelb);
+            checkConfigurazioa(ref inputJat, ref inputHelb);
             Console.WriteLine("egunekoa sortu");
             System.IO.DirectoryInfo egunekoFolder = createFolderEgunekoa(inputHelb);
             while (true)
@@ -114,7 +114,7 @@ namespace backup_server
             int i = 0;
             while (parentDirectories.Length > i)
             {
-                String dirPath = parentDirectories[i].ToString();
+                String dirPath = parentDirectories[i].Name;
                 // Only folders named exactly the day number, created in another month, are
                 // removed. Folders made by this method are named "day_time", so they never match
                 // this test and are never deleted here.
@@ -122,10 +122,6 @@ namespace backup_server
                 {
                     Console.WriteLine("Zaharra topatu da eta ezabatu egingo da");
                     parentDirectories[i].Delete(true);
-                    // Step back so the i++ below leaves the index unchanged after a deletion; the
-                    // array itself is not shrunk by Delete, so the next iteration revisits the
-                    // same slot.
-                    i--;
                 }
 
                 i++;
@@ -139,16 +135,16 @@ namespace backup_server
 
         /// <summary>
         /// Each missing setting sends the user to the matching prompt. The DirectoryInfo arguments
-        /// are not rebuilt afterwards, so callers keep using the paths they passed in.
+        /// are rebuilt afterwards, so callers go on with the folders just chosen.
         /// </summary>
-        private static void checkConfigurazioa(System.IO.DirectoryInfo jatorri, System.IO.DirectoryInfo helburu)
+        private static void checkConfigurazioa(ref System.IO.DirectoryInfo jatorri, ref System.IO.DirectoryInfo helburu)
         {
             if (!jatorri.Exists)
             {
                 System.Console.WriteLine("\n Errorea: mesedez konfiguratu jatorri direktorioa.");
                 System.Threading.Thread.Sleep(250);
                 Program.setInputJat();
-                
+                jatorri = Program.getInputJat();
             }
 
             if (!helburu.Exists)
@@ -156,6 +152,7 @@ namespace backup_server
                 System.Console.WriteLine("\n Errorea: mesedez konfiguratu helburu direktorioa.");
                 System.Threading.Thread.Sleep(250);
                 Program.setInputHelb();
+                helburu = Program.getInputHelb();
             }
 
             // An empty period would make Convert.ToInt32 in periodRun throw, so it is asked for
@@ -301,7 +298,7 @@ namespace backup_server
             System.IO.DirectoryInfo inputJat = Program.getInputJat();
             System.IO.DirectoryInfo inputHelb = Program.getInputHelb();
             Console.WriteLine("Check Jatorri eta helburu");
-            checkConfigurazioa(inputJat, inputHelb);
+            checkConfigurazioa(ref inputJat, ref inputHelb);
             Console.WriteLine("egunekoa sortu");
             System.IO.DirectoryInfo egunekoFolder = createFolderEgunekoa(inputHelb);
             DirectoryCopy(inputJat.FullName, egunekoFolder.FullName);
