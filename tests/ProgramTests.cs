@@ -18,10 +18,17 @@ public class ProgramTests
 {
     static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
     static readonly string ConfigPath = Path.Combine(BaseDir, "config.xml");
+    static readonly string TempRoot = Path.Combine(Path.GetTempPath(), "backup_server_tests");
+
+    // Only the folders of the last run are kept.
+    static ProgramTests()
+    {
+        if (Directory.Exists(TempRoot)) Directory.Delete(TempRoot, true);
+    }
 
     static string NewDir(params string[] files)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "backup_server_test_" + Guid.NewGuid().ToString("N"));
+        string dir = Path.Combine(TempRoot, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         foreach (string file in files)
         {
