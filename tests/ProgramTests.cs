@@ -214,32 +214,22 @@ public class ProgramTests
     }
 
     [Fact]
-    public void BackupWithNothingSetAsksForFoldersAndPeriodFirst()
+    public void BackupAsksFirstForFoldersNotSetOrGoneAndForThePeriod()
     {
-        string jatorri = NewDir("sub/a.txt", "sub/deep/b.txt", "top.txt");
-        string helburu = NewDir();
-        WriteConfig(null, null, null);
-        string output = Run("4\ne\n1\n0\n", jatorri, helburu);
-        Assert.Contains("Errorea: mesedez konfiguratu periodoa.", output);
-        AssertCopied(DatedFolder(helburu));
-        Assert.Equal(jatorri, Setting("Jatorri"));
-        Assert.Equal(helburu, Setting("Helburu"));
-        Assert.Equal("1", Setting("Periodo"));
-    }
-
-    [Fact]
-    public void BackupWithSavedFoldersGoneGoesOnWithTheFoldersChosenAgain()
-    {
-        string jatorri = NewDir("sub/a.txt", "sub/deep/b.txt", "top.txt");
-        string helburu = NewDir();
-        WriteConfig(jatorri + "_gone", helburu + "_gone", null);
-        string output = Run("4\ne\n1\n0\n", jatorri, helburu);
-        Assert.Contains("Errorea: mesedez konfiguratu jatorri direktorioa.", output);
-        Assert.Contains("Errorea: mesedez konfiguratu helburu direktorioa.", output);
-        AssertCopied(DatedFolder(helburu));
-        Assert.Equal(jatorri, Setting("Jatorri"));
-        Assert.Equal(helburu, Setting("Helburu"));
-        Assert.Equal("1", Setting("Periodo"));
+        foreach (bool gone in new[] { false, true })
+        {
+            string jatorri = NewDir("sub/a.txt", "sub/deep/b.txt", "top.txt");
+            string helburu = NewDir();
+            WriteConfig(gone ? jatorri + "_gone" : null, gone ? helburu + "_gone" : null, null);
+            string output = Run("4\ne\n1\n0\n", jatorri, helburu);
+            Assert.Equal(gone, output.Contains("Errorea: mesedez konfiguratu jatorri direktorioa."));
+            Assert.Equal(gone, output.Contains("Errorea: mesedez konfiguratu helburu direktorioa."));
+            Assert.Contains("Errorea: mesedez konfiguratu periodoa.", output);
+            AssertCopied(DatedFolder(helburu));
+            Assert.Equal(jatorri, Setting("Jatorri"));
+            Assert.Equal(helburu, Setting("Helburu"));
+            Assert.Equal("1", Setting("Periodo"));
+        }
     }
 
     [Fact]
