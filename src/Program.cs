@@ -61,20 +61,20 @@ namespace backup_server
 
         public static void configuratuAurreratu()
         {
-            int aukeratuInputJat = Program.configuratuZehatzaKonfig();
-            if (aukeratuInputJat == 0)
+            int aukeratua = Program.configuratuZehatzaKonfig();
+            if (aukeratua == 0)
             {
                 return ;
             }
-            else if(aukeratuInputJat == 1)
+            else if(aukeratua == 1)
             {
                 Program.setInputJat();
             }
-            else if(aukeratuInputJat == 2)
+            else if(aukeratua == 2)
             {
                 Program.setInputHelb();
             }
-            else if(aukeratuInputJat == 3)
+            else if(aukeratua == 3)
             {
                 Program.setTiming();
             }
@@ -114,11 +114,11 @@ namespace backup_server
             int i = 0;
             while (parentDirectories.Length > i)
             {
-                String dirPath = parentDirectories[i].Name;
+                String dirName = parentDirectories[i].Name;
                 // Only folders named exactly the day number, created in another month, are
                 // removed. Folders made by this method are named "day_time", so they never match
                 // this test and are never deleted here.
-                if (dirPath.Equals(System.DateTime.Now.Day.ToString())&&!parentDirectories[i].CreationTime.Month.Equals(System.DateTime.Now.Month))
+                if (dirName.Equals(System.DateTime.Now.Day.ToString())&&!parentDirectories[i].CreationTime.Month.Equals(System.DateTime.Now.Month))
                 {
                     Console.WriteLine("Zaharra topatu da eta ezabatu egingo da");
                     parentDirectories[i].Delete(true);
