@@ -173,10 +173,8 @@ namespace backup_server
             Console.WriteLine("2. Set helburu direktorioa");
             Console.WriteLine("3. Set periodoa");
 
-            String inputKonfigurazioa = Console.ReadLine();
-
             // Any value other than 1 to 3 returns without changing anything.
-            return Convert.ToInt32(inputKonfigurazioa);
+            return Convert.ToInt32(Console.ReadLine());
         }
 
         public static void configuratu()
@@ -229,10 +227,8 @@ namespace backup_server
             Console.WriteLine("3. Zehaztapen aurreratuak");
             Console.WriteLine("4. Egizu backup-a orain!");
 
-            String inputMenu = Console.ReadLine();
-
             // Non-numeric input throws FormatException, and it is not caught anywhere here.
-            return Convert.ToInt32(inputMenu);
+            return Convert.ToInt32(Console.ReadLine());
             
         }
 
@@ -385,8 +381,7 @@ namespace backup_server
             {
                 // DirectoryInfo throws ArgumentException on an empty path, which is the case when
                 // nothing was configured; the user is then prompted and the lookup is retried.
-                DirectoryInfo direktorioa = new DirectoryInfo(jatorriTemp);
-                return direktorioa;
+                return new DirectoryInfo(jatorriTemp);
             }
             catch (ArgumentException)
             {
@@ -403,8 +398,7 @@ namespace backup_server
         {
             try
             {
-                DirectoryInfo direktorioa = new DirectoryInfo(helburuTemp);
-                return direktorioa;
+                return new DirectoryInfo(helburuTemp);
             }
             catch (ArgumentException)
             {
